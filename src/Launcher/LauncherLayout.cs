@@ -301,7 +301,7 @@ internal sealed record LauncherLayout(
     /// Compares full paths case-insensitively and ignores a trailing separator, so "C:\A\" equals
     /// "c:\a".
     /// </summary>
-    private static bool PathsEqual(string left, string right)
+    internal static bool PathsEqual(string left, string right)
     {
         return string.Equals(
             Path.GetFullPath(left).TrimEnd(Path.DirectorySeparatorChar),

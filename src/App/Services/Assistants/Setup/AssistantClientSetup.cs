@@ -60,7 +60,7 @@ internal sealed class AssistantClientSetup {
     // files as they are now.
     AssistantClientStatus before = Detect(id, commandLineHostPath);
     ThrowIfUnusable(before);
-    if (before.State is AssistantClientState.WaitingForFirstUse
+    if (before.State is AssistantClientState.Added
       or AssistantClientState.NeedsRestart) {
       // Already there, and the page says so: doing it again is harmless but spends the
       // command's time and the client's settings file for nothing.
@@ -177,7 +177,7 @@ internal sealed class AssistantClientSetup {
     // For an add, only an active entry that starts this copy counts as success. A disabled,
     // outdated, broken or foreign result fails. For a remove, any remaining entry of ours fails.
     if (expectEntry ? after.State is not (
-          AssistantClientState.WaitingForFirstUse
+          AssistantClientState.Added
             or AssistantClientState.NeedsRestart
         ) : after.HasEntry) {
       // The command, or an editor quirk, left the settings other than set: as good as a failure.
@@ -192,7 +192,7 @@ internal sealed class AssistantClientSetup {
     // the client is running, whatever its start time.
     bool running = after.Client.RestartsToLoad
       && IsRunningAtAll(after.Client, _environment.RunningPrograms(after.Client.ProgramNames));
-    return new AssistantSetupResult(after, backup, Changed: true, TipRestart: running);
+    return new AssistantSetupResult(after, backup, Changed: true, RestartNeeded: running);
   }
 
   private static void ThrowIfUnusable(AssistantClientStatus status) {
@@ -354,7 +354,7 @@ internal sealed class AssistantClientSetup {
       AssistantClientState state = entry.StartsThisCopy(commandLineHostPath)
         ? entry.Disabled ? AssistantClientState.Disabled
           : NeedsRestart(client, programs) ? AssistantClientState.NeedsRestart
-          : AssistantClientState.WaitingForFirstUse
+          : AssistantClientState.Added
         : StateOfOtherEntry(entry);
       return new AssistantClientStatus(client, state, route, path, entry.Command);
     } catch (AssistantSetupException exception) {
@@ -391,8 +391,8 @@ internal sealed class AssistantClientSetup {
         && string.Equals(entry.Args[0], "mcp", System.StringComparison.Ordinal);
       return ourShape
         ? System.IO.File.Exists(entry.Command)
-          ? AssistantClientState.OutdatedEntry
-          : AssistantClientState.BrokenEntry
+          ? AssistantClientState.OtherCopy
+          : AssistantClientState.Moved
         : AssistantClientState.ForeignEntry;
     } catch (System.Exception exception)
       when (exception is System.ArgumentException or System.NotSupportedException) {

@@ -20,10 +20,10 @@ internal sealed record AssistantClientStatus(
 	AssistantSetupRoute Route,
 	string ConfigPath,
 	string EntryCommand,
-	AssistantSetupException? Problem)
+	AssistantSetupException? Problem = null)
 {
 	/// <summary>True if the app is installed at all.</summary>
-	public bool Found => State != AssistantClientState.NotInstalled;
+	public bool Found => State != AssistantClientState.NotFound;
 
 	/// <summary>
 	/// True if its config must not be written while it is running.
@@ -31,5 +31,5 @@ internal sealed record AssistantClientStatus(
 	public bool MustQuitFirst { get; init; }
 
 	/// <summary>True if it has an entry, whichever kind that entry is.</summary>
-	public bool HasEntry => State is AssistantClientState.UpToDate or AssistantClientState.NeedsUpdate or AssistantClientState.PointsElsewhere or AssistantClientState.Broken or AssistantClientState.Disabled;
+	public bool HasEntry => State is AssistantClientState.Added or AssistantClientState.NeedsRestart or AssistantClientState.OtherCopy or AssistantClientState.Moved or AssistantClientState.Disabled;
 }
