@@ -129,6 +129,12 @@ internal sealed class McpCommand
                         "Quit it, then retry.", cancellationToken);
                 }
 
+                if (cancellationToken.IsCancellationRequested)
+                {
+                    return await RefuseAsync(
+                        $"Cancelled while waiting for {ProductInfo.Name} to start.", cancellationToken);
+                }
+
                 if (deadline.Elapsed >= _startTimeout)
                 {
                     return await RefuseAsync(
@@ -206,8 +212,8 @@ internal sealed class McpCommand
     {
         try
         {
-            // Cancellation is swallowed here so the retry loop reaches its next connect attempt,
-            // which sees the token, instead of throwing.
+            // Cancellation is swallowed here, as in the connect attempt, so the retry loop sees the
+            // token and refuses instead of throwing.
             await Task.Delay(delay, cancellationToken);
         }
         catch (OperationCanceledException)

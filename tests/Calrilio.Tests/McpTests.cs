@@ -86,6 +86,20 @@ public sealed class McpTests
     }
 
     [Fact]
+    public async Task CancellingWhileAlvoZoStartsStopsTheWait()
+    {
+        using var installation = new Installation();
+        using var cancellation = new CancellationTokenSource();
+        var error = new StringWriter();
+        // AlvoZo is never started here, so only the cancellation can end the wait before its minute.
+        var command = new McpCommand(new MemoryStream(), new MemoryStream(), error,
+            () => CalrilioInstallation.Discover(installation.Calrilio, null), _ => cancellation.Cancel(), Patience);
+
+        Assert.Equal(1, await command.RunAsync(cancellation.Token).WaitAsync(TimeSpan.FromSeconds(20)));
+        Assert.Contains("Cancelled while waiting for AlvoZo to start.", error.ToString());
+    }
+
+    [Fact]
     public async Task RefusalAnswersRequestsHoweverTheReadsCutThem()
     {
         var output = new MemoryStream();
