@@ -36,10 +36,10 @@ internal sealed class BuildCommand
 
         CalrilioInstallation discovered;
         try { discovered = _discover(); }
-        catch (Exception exception) when (exception is FileNotFoundException or InvalidOperationException) { _error.WriteLine("calrilio: AlvoZo is not installed beside calrilio.exe; reinstall it."); return 1; }
+        catch (Exception exception) when (exception is FileNotFoundException or InvalidOperationException) { _error.WriteLine("calrilio: AlvoZo is not installed beside calrilio.exe; reinstall it."); return ExitCodes.Failed; }
         // Recovery discovery can produce a layout whose executable is absent, so the file is
         // checked again here.
-        if (!File.Exists(discovered.Layout.ProtectedApplicationPath)) { _error.WriteLine("calrilio: AlvoZo is not installed beside calrilio.exe; reinstall it."); return 1; }
+        if (!File.Exists(discovered.Layout.ProtectedApplicationPath)) { _error.WriteLine("calrilio: AlvoZo is not installed beside calrilio.exe; reinstall it."); return ExitCodes.Failed; }
 
         // Relative paths are resolved against this command's directory, because the child runs
         // with ContentRoot as its working directory.
@@ -52,8 +52,8 @@ internal sealed class BuildCommand
 
         Process? process;
         try { process = Process.Start(startInfo); }
-        catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException) { _error.WriteLine($"calrilio: AlvoZo could not be started: {exception.Message}"); return 1; }
-        if (process is null) { _error.WriteLine("calrilio: AlvoZo could not be started."); return 1; }
+        catch (Exception exception) when (exception is System.ComponentModel.Win32Exception or InvalidOperationException) { _error.WriteLine($"calrilio: AlvoZo could not be started: {exception.Message}"); return ExitCodes.Failed; }
+        if (process is null) { _error.WriteLine("calrilio: AlvoZo could not be started."); return ExitCodes.Failed; }
 
         using (process)
         {
@@ -73,7 +73,7 @@ internal sealed class BuildCommand
             int exitCode = process.ExitCode;
             if (CommandLineBuildExitCodes.IsDefined(exitCode)) { return exitCode; }
             _error.WriteLine($"calrilio: AlvoZo stopped unexpectedly (exit code {exitCode}).");
-            return 1;
+            return ExitCodes.Failed;
         }
     }
 

@@ -64,10 +64,10 @@ internal sealed class CommandLineHost
         {
             case CommandKind.Help:
                 _out.WriteLine(UsageText.For(command.Subcommand));
-                return Task.FromResult(0);
+                return Task.FromResult(ExitCodes.Success);
             case CommandKind.Version:
                 _out.WriteLine(UsageText.Version());
-                return Task.FromResult(0);
+                return Task.FromResult(ExitCodes.Success);
             // Build, install and uninstall also need their payload; if it is missing the case
             // falls to the default and is reported as a usage error.
             case CommandKind.Build when command.Build is not null:
@@ -95,6 +95,6 @@ internal sealed class CommandLineHost
         _error.WriteLine(UsageText.For(subcommand));
         // 2 marks wrong arguments, apart from the 1 that McpCommand returns when the relay cannot
         // be set up.
-        return 2;
+        return ExitCodes.UsageError;
     }
 }

@@ -152,7 +152,7 @@ internal sealed class McpCommand
             await McpRelay.RelayAsync(_input, _output, application, cancellationToken);
             // A session counts as a success however it ends, as long as the relay itself did not
             // throw.
-            return 0;
+            return ExitCodes.Success;
         }
         catch (Exception exception) when (
             exception is IOException or ObjectDisposedException or OperationCanceledException)
@@ -179,7 +179,7 @@ internal sealed class McpCommand
             // above and the process code are still the fallback contract.
         }
 
-        return 1;
+        return ExitCodes.Failed;
     }
 
     private static async Task<(Stream? Stream, bool Unusable)> TryConnectAsync(
