@@ -66,10 +66,9 @@ internal sealed class BuildCommand
             {
                 await process.WaitForExitAsync(CancellationToken.None);
             }
-            Task[] relays = [output, error];
             // Waits at most 5 seconds for the remaining output, in case the pipes stay open after
             // the child exits.
-            await Task.WhenAny(Task.WhenAll(relays), Task.Delay(OutputDrainTimeout, CancellationToken.None));
+            await Task.WhenAny(Task.WhenAll(output, error), Task.Delay(OutputDrainTimeout, CancellationToken.None));
             int exitCode = process.ExitCode;
             if (CommandLineBuildExitCodes.IsDefined(exitCode)) { return exitCode; }
             _error.WriteLine($"calrilio: AlvoZo stopped unexpectedly (exit code {exitCode}).");

@@ -41,9 +41,9 @@ internal sealed class CommandLineHost
     {
         // Output and error are required; build and setup get defaults that write to these same
         // writers.
-        _out = output ?? throw new System.ArgumentNullException(nameof(output));
-        _error = error ?? throw new System.ArgumentNullException(nameof(error));
-        _runMcp = runMcp ?? throw new System.ArgumentNullException(nameof(runMcp));
+        _out = output ?? throw new ArgumentNullException(nameof(output));
+        _error = error ?? throw new ArgumentNullException(nameof(error));
+        _runMcp = runMcp ?? throw new ArgumentNullException(nameof(runMcp));
         // Without an injected runner the build writes through the same output and error writers as
         // the host.
         _runBuild = runBuild ?? new BuildCommand(output, error).RunAsync;

@@ -9,7 +9,7 @@ internal static class Program
 {
     private static async Task<int> Main(string[] args)
     {
-        using var cancellation = new System.Threading.CancellationTokenSource();
+        using var cancellation = new CancellationTokenSource();
         // The first Ctrl+C cancels the token and keeps the process alive so commands can stop
         // cleanly; a second one ends the process.
         Console.CancelKeyPress += (_, e) =>
