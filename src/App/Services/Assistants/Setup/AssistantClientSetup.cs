@@ -497,22 +497,15 @@ internal sealed class AssistantClientSetup {
   // regular roaming folder.
   private string? ClaudeDesktopConfigPath() {
     string local = _environment.LocalAppData;
-    string regularLocation = System.IO.Path.Combine(local, "Claude-Data");
-    if (System.IO.Directory.Exists(regularLocation)) {
+    string claudeData = System.IO.Path.Combine(local, "Claude-Data");
+    if (System.IO.Directory.Exists(claudeData)) {
       // Each subfolder of Claude-Data may hold its own settings file. The one written most
       // recently wins, compared by last write time in UTC.
-      string? willBeRead = System.Linq.Enumerable.FirstOrDefault(
-        System.Linq.Enumerable.OrderByDescending(
-          System.Linq.Enumerable.Where(
-            System.Linq.Enumerable.Select(
-              System.IO.Directory.EnumerateDirectories(regularLocation),
-              folder => System.IO.Path.Combine(folder, ClaudeDesktopConfigFileName)
-            ),
-            System.IO.File.Exists
-          ),
-          System.IO.File.GetLastWriteTimeUtc
-        )
-      );
+      string? willBeRead = System.IO.Directory.EnumerateDirectories(claudeData)
+        .Select(folder => System.IO.Path.Combine(folder, ClaudeDesktopConfigFileName))
+        .Where(System.IO.File.Exists)
+        .OrderByDescending(System.IO.File.GetLastWriteTimeUtc)
+        .FirstOrDefault();
       if (willBeRead != null) {
         return willBeRead;
       }
@@ -559,9 +552,7 @@ internal sealed class AssistantClientSetup {
   // there.
   private static bool HasPackage(string localAppData, string prefix)
     => System.IO.Directory.Exists(System.IO.Path.Combine(localAppData, "Packages"))
-      && System.Linq.Enumerable.Any(
-        System.IO.Directory.EnumerateDirectories(
-          System.IO.Path.Combine(localAppData, "Packages"), prefix + "*"
-        )
-      );
+      && System.IO.Directory.EnumerateDirectories(
+        System.IO.Path.Combine(localAppData, "Packages"), prefix + "*"
+      ).Any();
 }
