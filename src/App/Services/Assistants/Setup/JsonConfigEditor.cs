@@ -271,8 +271,8 @@ internal static class JsonConfigEditor
         var result = Apply(text, edits);
         // The result must parse, and the entry must be gone. Check throws when the output does not
         // parse.
-        var container2 = Container(Check(result, containerKey), containerKey);
-        if (container2 is not null && Member(container2, name) is not null)
+        var remainingContainer = Container(Check(result, containerKey), containerKey);
+        if (remainingContainer is not null && Member(remainingContainer, name) is not null)
         {
             throw new InvalidOperationException("The entry was still present after removing it.");
         }

@@ -361,12 +361,12 @@ internal static class TomlConfigEditor
                 continue;
             }
 
-            var position2 = position;
-            var leaf = ReadKey(content, ref position2, index);
-            position2 = SkipBlanks(content, position2);
-            if (position2 >= content.Length || content[position2] != '=') { throw MalformedAt(index, "A key has no '='."); }
+            var keyCursor = position;
+            var leaf = ReadKey(content, ref keyCursor, index);
+            keyCursor = SkipBlanks(content, keyCursor);
+            if (keyCursor >= content.Length || content[keyCursor] != '=') { throw MalformedAt(index, "A key has no '='."); }
             var firstLine = index;
-            var value = ReadValue(lines, ref index, position2 + 1);
+            var value = ReadValue(lines, ref index, keyCursor + 1);
 
             var flattened = current.Concat(leaf).ToArray();
             // A key that reaches into the servers table from above a server's
