@@ -46,11 +46,19 @@ using var pipe = new NamedPipeServerStream(
     UserScopedActivationPipe.CreateCurrentName(launcher), PipeDirection.InOut, 1,
     PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 await pipe.WaitForConnectionAsync();
-using var reader = new StreamReader(pipe);
-using var writer = new StreamWriter(pipe) { AutoFlush = true };
-while (await reader.ReadLineAsync() is { } line)
+// The writer is left to the pipe's own disposal: flushing it once the client has gone would throw.
+var reader = new StreamReader(pipe);
+var writer = new StreamWriter(pipe) { AutoFlush = true };
+try
 {
-    await writer.WriteLineAsync(line);
+    while (await reader.ReadLineAsync() is { } line)
+    {
+        await writer.WriteLineAsync(line);
+    }
+}
+catch (IOException)
+{
+    // The client closed the connection while a line was being written back.
 }
 
 return 0;
